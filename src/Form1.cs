@@ -174,6 +174,7 @@ namespace CommunicatorCS
             Loc = new Localizer(ResMan, Cult, lng);
 
             Logas = new LogData(Loc);
+            secondForm = new Form2(Loc);
 
 
             protocol[0] = Loc.Get("str_enigma_ii");
@@ -316,6 +317,8 @@ namespace CommunicatorCS
             // are then read again below, because removing a page shifts the pages after it.
             if (!DEBUG)
                 tabControl1.TabPages.Remove(tabPage4);
+            if (!Feature_ThermoEdit)
+                tabControl1.TabPages.Remove(tabPage5);
 
 
 
