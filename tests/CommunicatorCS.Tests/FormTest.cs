@@ -88,7 +88,7 @@ namespace CommunicatorCS.Tests
         }
 
         /// <summary>Pumps window messages until done() holds; the module answers on its own thread.</summary>
-        protected static void Pump(Func<bool> done, int ms = 15000)
+        protected static bool Pump(Func<bool> done, int ms = 15000)
         {
             Stopwatch sw = Stopwatch.StartNew();
             while (!done() && sw.ElapsedMilliseconds < ms)
@@ -96,12 +96,21 @@ namespace CommunicatorCS.Tests
                 Application.DoEvents();
                 Thread.Sleep(5);
             }
-            Assert.True(done(), "timed out");
+            return done();
         }
 
         protected void WaitStatus(string status)
         {
-            Pump(() => Status == status && C<Button>("buttonRD").Enabled);
+            Assert.True(Pump(() => Status == status && C<Button>("buttonRD").Enabled), "timed out waiting for " + status);
+        }
+
+        /// <summary>Stores a 32-bit value big-endian, as SiustiData packs it by hand.</summary>
+        protected static void BE(byte[] mem, int at, uint value)
+        {
+            mem[at] = (byte)(value >> 24);
+            mem[at + 1] = (byte)(value >> 16);
+            mem[at + 2] = (byte)(value >> 8);
+            mem[at + 3] = (byte)value;
         }
 
         public void Dispose()
