@@ -79,6 +79,7 @@ namespace UsbLibrary
         {
             foreach (byte[] frame in inbox.GetConsumingEnumerable())
             {
+                // An event report is posted as it goes out; every other frame gets its answer.
                 byte[] answer = frame.Length == 2 ? frame : Answer(frame);
                 if (answer == null) continue;
                 byte[] report = new byte[FrameLength + 1];

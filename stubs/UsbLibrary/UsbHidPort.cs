@@ -45,6 +45,7 @@ namespace UsbLibrary
     {
         private const int WM_DEVICECHANGE = 0x0219;
         private bool plugged = true;
+        private bool resetReported;
 
         public int ProductId { get; set; }
         public int VendorId { get; set; }
@@ -71,10 +72,14 @@ namespace UsbLibrary
             container.Add(this);
         }
 
-        /// <summary>Device notifications go to this window; the module then reports its reset cause.</summary>
+        /// <summary>
+        /// Device notifications go to this window. The first time, the module reports its reset cause;
+        /// a window handle that is created again does not power the module up again.
+        /// </summary>
         public void RegisterHandle(IntPtr handle)
         {
-            Module.ReportEvent(LanModule.EventPowerOnReset);
+            if (!resetReported) Module.ReportEvent(LanModule.EventPowerOnReset);
+            resetReported = true;
         }
 
         public void ParseMessages(ref Message m)

@@ -132,6 +132,10 @@ namespace CommunicatorCS.Tests
             Assert.True(Pump(() => debug.Text.Length > 0));
             Assert.Equal("001) Power-on reset\n", debug.Text);
             Assert.Equal("00001) Power-on reset", C<Form2>("secondForm").listBox1.Items[0]);
+            // Opening the main window creates its handle again; the module does not reset again.
+            Form4 status = C<Form4>("frm4");
+            Call(status, "button1_Click", status, EventArgs.Empty);
+            Assert.False(Pump(() => C<Form2>("secondForm").listBox1.Items.Count > 1, 500));
             Assert.Equal("Unknown error, error code: 99", Call(form, "getEventDescription", (byte)99));
         }
 
