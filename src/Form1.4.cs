@@ -131,25 +131,22 @@ namespace CommunicatorCS
 
         private void buttonRD_Click(object sender, EventArgs e)
         {
-            if (UsbConnected)
-            {
-                FillActiveUsbCmd();
-                priimami.isvalytiAllData();
-                last_th_idx = -1;
-                cbx_th_sel.Items.Clear();
-                th_nr = 0;
-                th_prt = 0;
-                inreps.Clear();
-                cidfil_nr = 0;
-                cidfil_nam = true;
-                aborted = false;
-                progressCurrent = 0;
-                progressMax = ReadItemCnt();
-                PriimtiFlags = ((UInt64)1 << progressMax) - 1;
-                SetButtons(false);
-                labelStatus.Text = Loc.Get("str_reading");
-                PriimtiData();
-            }
+            FillActiveUsbCmd();
+            priimami.isvalytiAllData();
+            last_th_idx = -1;
+            cbx_th_sel.Items.Clear();
+            th_nr = 0;
+            th_prt = 0;
+            inreps.Clear();
+            cidfil_nr = 0;
+            cidfil_nam = true;
+            aborted = false;
+            progressCurrent = 0;
+            progressMax = ReadItemCnt();
+            PriimtiFlags = ((UInt64)1 << progressMax) - 1;
+            SetButtons(false);
+            labelStatus.Text = Loc.Get("str_reading");
+            PriimtiData();
         }
 
         /// <summary>
@@ -333,7 +330,8 @@ namespace CommunicatorCS
 
         private void timerCmdTimeOut_Tick(object sender, EventArgs e)
         {
-            if (RetryCnt < 3)
+            // With no device WR_USB has shown its message once; a resend would only show it again.
+            if (RetryCnt < 3 && usb.SpecifiedDevice != null)
             {
                 RetryCnt++;
                 WR_USB(LastUsbCmd);
@@ -347,7 +345,7 @@ namespace CommunicatorCS
         private void timerAutoUsbReadDelay_Tick(object sender, EventArgs e)
         {
             timerAutoUsbReadDelay.Enabled = false;
-            buttonRD_Click(this, null);
+            if (UsbConnected) buttonRD_Click(this, null);
         }
 
         private void buttonCANCEL_Click(object sender, EventArgs e)

@@ -61,11 +61,13 @@ namespace CommunicatorCS.Tests
             Cbx("comboBoxCpSetup").SelectedIndex = 1;
             Cbx("comboBoxAsPerEv").SelectedIndex = 2;
             int n = Sent().Count;
+            // SiustiData sets the bar before each frame it sends; one DoEvents may run the whole write.
+            var progress = new HashSet<int>();
+            Usb.OnDataSend += (s, e) => { if (C<ulong>("SiustiFlags") != 0) progress.Add(C<ProgressBar>("progressBar1").Value); };
             Click("buttonWR_Click");
             Assert.Equal("Writing...", Status);
             Assert.True(C<Button>("buttonCANCEL").Enabled);
-            var progress = new HashSet<int>();
-            Assert.True(Pump(() => { progress.Add(C<ProgressBar>("progressBar1").Value); return Status == "Reading complete"; }));
+            Assert.True(Pump(() => Status == "Reading complete"));
             Assert.Contains(progress, v => v > 0 && v < 100);
 
             byte[] writes = ReadCmds.Select(c => (byte)(c - 0x10)).ToArray();
@@ -122,6 +124,26 @@ namespace CommunicatorCS.Tests
             Assert.Equal(4, Sent().Skip(n).Count(f => f[0] == 0x99));
             Assert.Equal(0ul, C<ulong>("SiustiFlags"));
             Assert.False(C<Timer>("timerCmdTimeOut").Enabled);
+        }
+
+        [Fact]
+        public void NoModule_ReadAndWriteSayNotPresentOnceAndStop()
+        {
+            Open();
+            Usb.Unplug();
+            Assert.True(Pump(() => !C<Timer>("timerAutoUsbReadDelay").Enabled));
+            Assert.Empty(messages);
+            int n = Sent().Count;
+            foreach (string button in new[] { "buttonRD_Click", "buttonWR_Click" })
+            {
+                Click(button);
+                WaitStatus("No answer from the module");
+                Assert.False(C<Button>("buttonCANCEL").Enabled);
+                Assert.False(C<Timer>("timerCmdTimeOut").Enabled);
+            }
+            Assert.Equal(2, messages.Count);
+            Assert.All(messages, m => Assert.Contains("device is not present", m));
+            Assert.Equal(n, Sent().Count);
         }
 
         [Fact]
