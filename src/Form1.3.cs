@@ -119,8 +119,8 @@ namespace CommunicatorCS
                 }
 
                 chb_th_pmc.Checked = priimami.termostatai[i].f_PreventModeChangeIfArmedAway;
-                // These three indexes come straight from stored bytes with no range check. A value
-                // past the item count would throw here.
+                // These three indexes come straight from stored bytes. Their lists hold every byte
+                // value from 0 to 255, so each stored byte has its item.
                 cbx_th_pmc_del.SelectedIndex = priimami.termostatai[i].ModeChangePreventionDelay;
                 chb_th_bypas_night.Checked = priimami.termostatai[i].f_UseMovementDetection;
                 cbx_th_bypass_n_trig_period.SelectedIndex = priimami.termostatai[i].MovementDetectionPeriod;
