@@ -524,16 +524,16 @@ namespace CommunicatorCS
                     this.frm4.label3.ForeColor = Color.LimeGreen;
                     // The label is centred horizontally in frm4 again, because its width changes
                     // with the new text.
-                    Point aray = new Point(this.frm4.Width / 2 - frm4.label3.Width / 2, this.frm4.label3.Location.Y);
-                    this.frm4.label3.Location = aray;
+                    Point centred = new Point(this.frm4.Width / 2 - frm4.label3.Width / 2, this.frm4.label3.Location.Y);
+                    this.frm4.label3.Location = centred;
 
                 }
                 else
                 {
                     label1.Text = Loc.Get("str_lan_connected");
                     this.frm4.label3.Text = label1.Text;
-                    Point aray = new Point(this.frm4.Width / 2 - frm4.label3.Width / 2, this.frm4.label3.Location.Y);
-                    this.frm4.label3.Location = aray;
+                    Point centred = new Point(this.frm4.Width / 2 - frm4.label3.Width / 2, this.frm4.label3.Location.Y);
+                    this.frm4.label3.Location = centred;
                 }
 
                 label1.ForeColor = Color.Green;
@@ -626,8 +626,8 @@ namespace CommunicatorCS
                 {
                     this.frm4.label3.Text = Loc.Get("str_connect_lan_to_usb_port");
                     this.frm4.label3.ForeColor = SystemColors.ControlText;
-                    Point aray = new Point(this.frm4.Width / 2 - frm4.label3.Width / 2, this.frm4.label3.Location.Y);
-                    this.frm4.label3.Location = aray;
+                    Point centred = new Point(this.frm4.Width / 2 - frm4.label3.Width / 2, this.frm4.label3.Location.Y);
+                    this.frm4.label3.Location = centred;
 
                 }
                 }
