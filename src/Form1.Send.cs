@@ -33,10 +33,9 @@ namespace CommunicatorCS
             // append once that is exceeded; each message is expected to end with a newline.
             if (richTextBox1.Lines.Length > 50)
             {
-                string buteliai = richTextBox1.Text;
                 // If the text has no newline, IndexOf returns -1, so Remove(0, 0) leaves the text
                 // unchanged.
-                richTextBox1.Text = richTextBox1.Text.Remove(0, buteliai.IndexOf("\n", 0) + 1);
+                richTextBox1.Text = richTextBox1.Text.Remove(0, richTextBox1.Text.IndexOf("\n", 0) + 1);
                 richTextBox1.ScrollToCaret();
             }
             richTextBox1.AppendText(frm1PranCnt.ToString("D3") + ") " + str);
@@ -58,25 +57,23 @@ namespace CommunicatorCS
 
         public void WR_USB(byte komanda)
         {
-            byte[] tempvalptr = new byte[1] { komanda };
-            WR_USB(tempvalptr);
+            WR_USB(new byte[1] { komanda });
 
         }
 
-        public void WR_USB(byte bytes, byte komanda)
+        public void WR_USB(byte value, byte komanda)
         {
             // The command byte always goes first, followed by the payload, e.g. komanda 0x53 and
             // value 1 give {0x53, 0x01}.
-            byte[] tempvalptr = new byte[2] { komanda, bytes };
-            WR_USB(tempvalptr);
+            WR_USB(new byte[2] { komanda, value });
         }
         public void WR_USB(byte[] bytes, byte komanda)
         {
-            byte[] tempvalptr = new byte[bytes.Length + 1];
+            byte[] frame = new byte[bytes.Length + 1];
 
-            Array.Copy(bytes, 0, tempvalptr, 1, bytes.Length);
-            tempvalptr[0] = komanda;
-            WR_USB(tempvalptr);
+            Array.Copy(bytes, 0, frame, 1, bytes.Length);
+            frame[0] = komanda;
+            WR_USB(frame);
         }
 
         public void WR_USB(byte[] bytes)
@@ -89,7 +86,7 @@ namespace CommunicatorCS
                 Array.Copy(bytes, LastUsbCmd, bytes.Length);
                 if (usb.SpecifiedDevice != null)
                 {
-                    byte[] OutData = new byte[((HIDDevice)usb.SpecifiedDevice).OutputReportLength];
+                    byte[] OutData = new byte[usb.SpecifiedDevice.OutputReportLength];
 
                     if (Feature_UsbLoggingEn)
                     {
@@ -98,7 +95,7 @@ namespace CommunicatorCS
 
                     // The loop counter is a byte, so this zeroing only covers report lengths up to
                     // 255; a fresh array is already zeroed anyway.
-                    for (byte i = 0; i < ((HIDDevice)usb.SpecifiedDevice).OutputReportLength; i++)
+                    for (byte i = 0; i < usb.SpecifiedDevice.OutputReportLength; i++)
                     {
                         OutData[i] = 0x00;
                     }
