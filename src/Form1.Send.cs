@@ -191,10 +191,10 @@ namespace CommunicatorCS
                         case 0x42: WR_USB(siunciami.SNM, 0x32); break;
                         case 0x43: WR_USB(siunciami.GW, 0x33); break;
                         case 0x45:
-                            byte[] bytes1 = new byte[8];
-                            Array.Copy(siunciami.DNS, 0, bytes1, 0, 4);
-                            Array.Copy(siunciami.DNS2, 0, bytes1, 4, 4);
-                            WR_USB(bytes1, 0x35);
+                            byte[] dns = new byte[8];
+                            Array.Copy(siunciami.DNS, 0, dns, 0, 4);
+                            Array.Copy(siunciami.DNS2, 0, dns, 4, 4);
+                            WR_USB(dns, 0x35);
                             break;
                         case 0x46:
                             // 32-bit values are packed big-endian, e.g. 0x01020304 becomes {01,
@@ -232,41 +232,41 @@ namespace CommunicatorCS
                             WR_USB(pointer32Convert, 0x3e); break;
 
                         case 0x4F:
-                            byte[] bytes3 = new byte[32];
-                            Array.Copy(siunciami.CH1.password, 0, bytes3, 0, 16);
-                            Array.Copy(siunciami.CH2.password, 0, bytes3, 16, 16);
-                            WR_USB(bytes3, 0x3f);
+                            byte[] passwords = new byte[32];
+                            Array.Copy(siunciami.CH1.password, 0, passwords, 0, 16);
+                            Array.Copy(siunciami.CH2.password, 0, passwords, 16, 16);
+                            WR_USB(passwords, 0x3f);
                             break;
                         //Specialus CMS
                         case 0x60:
-                            byte[] bytess = new byte[16];
-                            bytess[0] = (byte)((siunciami.AlarmServerCMS) >> 24);
-                            bytess[1] = (byte)((siunciami.AlarmServerCMS) >> 16);
-                            bytess[2] = (byte)((siunciami.AlarmServerCMS) >> 8);
-                            bytess[3] = (byte)((siunciami.AlarmServerCMS));
-                            bytess[4] = (byte)((siunciami.AlarmServerSettings) >> 24);
-                            bytess[5] = (byte)((siunciami.AlarmServerSettings) >> 16);
-                            bytess[6] = (byte)((siunciami.AlarmServerSettings) >> 8);
-                            bytess[7] = (byte)((siunciami.AlarmServerSettings));
-                            bytess[8] = (byte)((siunciami.AlarmServerClient) >> 24);
-                            bytess[9] = (byte)((siunciami.AlarmServerClient) >> 16);
-                            bytess[10] = (byte)((siunciami.AlarmServerClient) >> 8);
-                            bytess[11] = (byte)((siunciami.AlarmServerClient));
-                            bytess[12] = (byte)((siunciami.AlarmServerRezerved) >> 24);
-                            bytess[13] = (byte)((siunciami.AlarmServerRezerved) >> 16);
-                            bytess[14] = (byte)((siunciami.AlarmServerRezerved) >> 8);
-                            bytess[15] = (byte)((siunciami.AlarmServerRezerved));
-                            WR_USB(bytess, 0x50);
+                            byte[] alarmServer = new byte[16];
+                            alarmServer[0] = (byte)((siunciami.AlarmServerCMS) >> 24);
+                            alarmServer[1] = (byte)((siunciami.AlarmServerCMS) >> 16);
+                            alarmServer[2] = (byte)((siunciami.AlarmServerCMS) >> 8);
+                            alarmServer[3] = (byte)((siunciami.AlarmServerCMS));
+                            alarmServer[4] = (byte)((siunciami.AlarmServerSettings) >> 24);
+                            alarmServer[5] = (byte)((siunciami.AlarmServerSettings) >> 16);
+                            alarmServer[6] = (byte)((siunciami.AlarmServerSettings) >> 8);
+                            alarmServer[7] = (byte)((siunciami.AlarmServerSettings));
+                            alarmServer[8] = (byte)((siunciami.AlarmServerClient) >> 24);
+                            alarmServer[9] = (byte)((siunciami.AlarmServerClient) >> 16);
+                            alarmServer[10] = (byte)((siunciami.AlarmServerClient) >> 8);
+                            alarmServer[11] = (byte)((siunciami.AlarmServerClient));
+                            alarmServer[12] = (byte)((siunciami.AlarmServerRezerved) >> 24);
+                            alarmServer[13] = (byte)((siunciami.AlarmServerRezerved) >> 16);
+                            alarmServer[14] = (byte)((siunciami.AlarmServerRezerved) >> 8);
+                            alarmServer[15] = (byte)((siunciami.AlarmServerRezerved));
+                            WR_USB(alarmServer, 0x50);
                             break;
                         case 0x61: WR_USB(siunciami.HBCID, 0x51); break;
                         case 0x62:
-                            byte[] bytes5 = new byte[6];
+                            byte[] tcpServer = new byte[6];
                             // BitConverter uses machine byte order, which is little-endian on
                             // Windows, unlike the manual big-endian packing elsewhere;
                             // TCP_SERV_PORT fills bytes 4-5.
-                            Array.Copy(BitConverter.GetBytes(siunciami.TCP_CONTROL_FLAGS), bytes5, 4);
-                            Array.Copy(BitConverter.GetBytes(siunciami.TCP_SERV_PORT), 0, bytes5, 4, 2);
-                            WR_USB(bytes5, 0x52);
+                            Array.Copy(BitConverter.GetBytes(siunciami.TCP_CONTROL_FLAGS), tcpServer, 4);
+                            Array.Copy(BitConverter.GetBytes(siunciami.TCP_SERV_PORT), 0, tcpServer, 4, 2);
+                            WR_USB(tcpServer, 0x52);
                             break;
                         case 0x63: WR_USB(Convert.ToByte(1), 0x53); break;
                         case 0x65: WR_USB(Convert.ToByte(1), 0x55); break;
@@ -287,25 +287,25 @@ namespace CommunicatorCS
                             // then a name frame (254), then one frame per filter entry. Each call
                             // sends one frame and clears its own stage flag.
                             CurrentFlag = 0;
-                            byte[] bytest = new byte[40];
+                            byte[] cidFrame = new byte[40];
                             if (cidfil_del==true)
                             {
-                                bytest[0] = 255;
-                                bytest[1] = 0;
-                                WR_USB(bytest, 0x73);
+                                cidFrame[0] = 255;
+                                cidFrame[1] = 0;
+                                WR_USB(cidFrame, 0x73);
                                 cidfil_del = false;//Del kai nustatyta
                             }
                             else if (cidfil_nam == true)
                             {
-                                bytest[0] = 254;
-                                bytest[1] = 0;
-                                bytest[2] = 0;
-                                Array.Clear(bytest, 4, 32); //Prafilinam lauka
+                                cidFrame[0] = 254;
+                                cidFrame[1] = 0;
+                                cidFrame[2] = 0;
+                                Array.Clear(cidFrame, 4, 32); //Prafilinam lauka
                                 // The name is UTF-16, so it must encode to no more than 37 bytes
                                 // to fit from offset 3 in the 40-byte frame.
-                                byte[] byteArray = System.Text.Encoding.Unicode.GetBytes(siunciami.cidfiltainame);
-                                Array.Copy(byteArray, 0, bytest, 3, byteArray.Length);
-                                WR_USB(bytest, 0x73);
+                                byte[] nameBytes = System.Text.Encoding.Unicode.GetBytes(siunciami.cidfiltainame);
+                                Array.Copy(nameBytes, 0, cidFrame, 3, nameBytes.Length);
+                                WR_USB(cidFrame, 0x73);
                                 cidfil_nam = false;
                                 // An empty filter list finishes the item on the name frame;
                                 // otherwise the entry frames follow.
@@ -316,11 +316,11 @@ namespace CommunicatorCS
                                 // The frame's first byte carries the entry index, so cidfil_nr
                                 // must stay below 254 to avoid clashing with the name and delete
                                 // markers.
-                                bytest[0] = (byte)(cidfil_nr);
-                                bytest[1] = 0;
-                                bytest[2] = 0;
-                                Array.Copy(siunciami.cidfiltrai[cidfil_nr], 0, bytest, 3, 8);
-                                WR_USB(bytest, 0x73);
+                                cidFrame[0] = (byte)(cidfil_nr);
+                                cidFrame[1] = 0;
+                                cidFrame[2] = 0;
+                                Array.Copy(siunciami.cidfiltrai[cidfil_nr], 0, cidFrame, 3, 8);
+                                WR_USB(cidFrame, 0x73);
                                 cidfil_nr++;
                                 // The item completes only after the last entry has been sent;
                                 // cidfil_nr must start at 0 and within range.
@@ -351,9 +351,7 @@ namespace CommunicatorCS
                             break;
                         //Aktyvacijos settingai
                         case 0x85:
-                            byte[] bytes3_6 = new byte[1];
-                            bytes3_6[0] = siunciami.DSC_CR;
-                            WR_USB(bytes3_6, 0x75);
+                            WR_USB(siunciami.DSC_CR, 0x75);
                             break;
                         //Centralin serverio parametrai
                         case 0x86: WR_USB(siunciami.RemoteServerSett, 0x76); break;
