@@ -196,22 +196,21 @@ namespace CommunicatorCS
         public byte[] password = new byte[16];
 
         /// <summary>
-        /// Zeroes the receiver. The loop bounds are fixed numbers that match the array sizes, so
-        /// they must change with them.
+        /// Zeroes the receiver.
         /// </summary>
         public void isvalytiReceiver()
         {
             byte i;
-            for (i = 0; i < 50; i++)
+            for (i = 0; i < address.Length; i++)
             {
                 address[i] = 0;
             }
             port = 0;
-            for (i = 0; i < 4; i++)
+            for (i = 0; i < acount.Length; i++)
             {
                 acount[i] = 0;
             }
-            for (i = 0; i < 16; i++)
+            for (i = 0; i < password.Length; i++)
             {
                 password[i] = 0;
             }
