@@ -654,14 +654,14 @@ namespace CommunicatorCS
 
         private void btn_th_pgm_rem_Click(object sender, EventArgs e)
         {
-            lb_th_pgm.Text = btn_th_m_tim_rem(lb_th_pgm.Text);
+            lb_th_pgm.Text = th_remove_last_item(lb_th_pgm.Text);
         }
 
         /// <summary>
         /// Formats one entry point as "HH:mm (day, day)" from the checked weekdays. It returns an
         /// empty string when no day is checked.
         /// </summary>
-        private string btn_th_m_tim_add(CheckedListBox wd, DateTimePicker t)
+        private string th_entry_pt_text(CheckedListBox wd, DateTimePicker t)
         {
             string thms_entry_pt;
             thms_entry_pt = "";
@@ -683,7 +683,7 @@ namespace CommunicatorCS
         /// Removes the last non-empty ';'-separated item and rejoins the rest with "; ". An empty
         /// input is returned unchanged. It is shared by the PGM label and the three time labels.
         /// </summary>
-        private string btn_th_m_tim_rem(string input)
+        private string th_remove_last_item(string input)
         {
             string thms_entry_pt;
             thms_entry_pt = input;
@@ -723,7 +723,7 @@ namespace CommunicatorCS
         private void btn_th_ms_tim_add_Click(object sender, EventArgs e)
         {
             string thms_entry_pt;
-            thms_entry_pt = btn_th_m_tim_add(chbl_th_ms_wd, dtp_th_ms_time);
+            thms_entry_pt = th_entry_pt_text(chbl_th_ms_wd, dtp_th_ms_time);
             string thms_times;
             thms_times = lb_th_ms_times.Text;
             if (thms_times.Length != 0)
@@ -745,13 +745,13 @@ namespace CommunicatorCS
 
         private void btn_th_ms_tim_rem_Click(object sender, EventArgs e)
         {
-            lb_th_ms_times.Text = btn_th_m_tim_rem(lb_th_ms_times.Text);
+            lb_th_ms_times.Text = th_remove_last_item(lb_th_ms_times.Text);
         }
 
         private void btn_th_mn_tim_add_Click(object sender, EventArgs e)
         {
             string thms_entry_pt;
-            thms_entry_pt = btn_th_m_tim_add(chbl_th_mn_wd, dtp_th_mn_time);
+            thms_entry_pt = th_entry_pt_text(chbl_th_mn_wd, dtp_th_mn_time);
             string thms_times;
             thms_times = lb_th_mn_times.Text;
             if (thms_times.Length != 0)
@@ -773,13 +773,13 @@ namespace CommunicatorCS
 
         private void btn_th_mn_tim_rem_Click(object sender, EventArgs e)
         {
-            lb_th_mn_times.Text = btn_th_m_tim_rem(lb_th_mn_times.Text);
+            lb_th_mn_times.Text = th_remove_last_item(lb_th_mn_times.Text);
         }
 
         private void btn_th_ma_tim_add_Click(object sender, EventArgs e)
         {
             string thms_entry_pt;
-            thms_entry_pt = btn_th_m_tim_add(chbl_th_ma_wd, dtp_th_ma_time);
+            thms_entry_pt = th_entry_pt_text(chbl_th_ma_wd, dtp_th_ma_time);
             string thms_times;
             thms_times = lb_th_ma_times.Text;
             if (thms_times.Length != 0)
@@ -801,7 +801,7 @@ namespace CommunicatorCS
 
         private void btn_th_ma_tim_rem_Click(object sender, EventArgs e)
         {
-            lb_th_ma_times.Text = btn_th_m_tim_rem(lb_th_ma_times.Text);
+            lb_th_ma_times.Text = th_remove_last_item(lb_th_ma_times.Text);
         }
 
         /// <summary>
