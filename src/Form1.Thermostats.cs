@@ -43,29 +43,29 @@ namespace CommunicatorCS
                     rb_th_cool.Checked = true;
                 }
 
-                sbyte ssb;
+                sbyte temperature;
 
                 // Temperatures are stored as a byte and read back as signed. A stored 0xF6 reads
                 // as -10 °C and maps to index 5.
-                ssb = (sbyte)(priimami.termostatai[i].VacantionTemperature);
+                temperature = (sbyte)(priimami.termostatai[i].VacantionTemperature);
                 cbx_th_vac_t.SelectedIndex = -1;
                 // The list holds even degrees from -20 in steps of 2, so index = t/2 + 10. For
                 // example -20 gives 0, 0 gives 10 and 58 gives 39. This check stops below 60,
                 // while the mode temperatures below accept 60 as well.
-                if ((ssb >= -20) && (ssb < 60))
+                if ((temperature >= -20) && (temperature < 60))
                 {
                     // An odd temperature truncates toward zero under integer division. For example
                     // 21 gives 20, and -3 gives -2 (index 9).
-                    cbx_th_vac_t.SelectedIndex = ((ssb) / 2) + 10;
+                    cbx_th_vac_t.SelectedIndex = ((temperature) / 2) + 10;
                 }
 
                 // A zone outside 0..63 leaves the list unselected rather than throwing on an
                 // out-of-range index.
-                sbyte ssb2 = (sbyte)priimami.termostatai[i].Zone;
+                sbyte zone = (sbyte)priimami.termostatai[i].Zone;
                 cbx_th_t_z.SelectedIndex = -1;
-                if ((ssb2 >= 0) && (ssb2 < 64))
+                if ((zone >= 0) && (zone < 64))
                 {
-                    cbx_th_t_z.SelectedIndex = ssb2;
+                    cbx_th_t_z.SelectedIndex = zone;
                 }
                 byte th_partitions;
                 th_partitions = priimami.termostatai[i].Partitions;
@@ -127,11 +127,11 @@ namespace CommunicatorCS
                 cbx_th_bypass_n_trig_times.SelectedIndex = priimami.termostatai[i].MovementDetctionSensitivity;
 
                 chb_th_ms_en.Checked = priimami.termostatai[i].Modes[0].f_Enabled;
-                ssb = (sbyte)(priimami.termostatai[i].Modes[0].temp);
+                temperature = (sbyte)(priimami.termostatai[i].Modes[0].temp);
                 cbx_th_ms_t.SelectedIndex = -1;
-                if ((ssb >= -20) && (ssb <= 60))
+                if ((temperature >= -20) && (temperature <= 60))
                 {
-                    cbx_th_ms_t.SelectedIndex = ((ssb) / 2) + 10;
+                    cbx_th_ms_t.SelectedIndex = ((temperature) / 2) + 10;
                 }
                 chb_th_ms_link_armstatus.Checked = priimami.termostatai[i].Modes[0].f_LinkToArmStatus;
                 chb_th_ms_vacation_ctrl.Checked = priimami.termostatai[i].Modes[0].f_ControlVacationMode;
@@ -187,11 +187,11 @@ namespace CommunicatorCS
 
                 // Same loading as mode 0, for mode 1 and its own controls.
                 chb_th_mn_en.Checked = priimami.termostatai[i].Modes[1].f_Enabled;
-                ssb = (sbyte)(priimami.termostatai[i].Modes[1].temp);
+                temperature = (sbyte)(priimami.termostatai[i].Modes[1].temp);
                 cbx_th_mn_t.SelectedIndex = -1;
-                if ((ssb >= -20) && (ssb <= 60))
+                if ((temperature >= -20) && (temperature <= 60))
                 {
-                    cbx_th_mn_t.SelectedIndex = ((ssb) / 2) + 10;
+                    cbx_th_mn_t.SelectedIndex = ((temperature) / 2) + 10;
                 }
                 chb_th_mn_link_armstatus.Checked = priimami.termostatai[i].Modes[1].f_LinkToArmStatus;
                 chb_th_mn_vacation_ctrl.Checked = priimami.termostatai[i].Modes[1].f_ControlVacationMode;
@@ -237,11 +237,11 @@ namespace CommunicatorCS
 
                 // Same loading as mode 0, for mode 2 and its own controls.
                 chb_th_ma_en.Checked = priimami.termostatai[i].Modes[2].f_Enabled;
-                ssb = (sbyte)(priimami.termostatai[i].Modes[2].temp);
+                temperature = (sbyte)(priimami.termostatai[i].Modes[2].temp);
                 cbx_th_ma_t.SelectedIndex = -1;
-                if ((ssb >= -20) && (ssb <= 60))
+                if ((temperature >= -20) && (temperature <= 60))
                 {
-                    cbx_th_ma_t.SelectedIndex = ((ssb) / 2) + 10;
+                    cbx_th_ma_t.SelectedIndex = ((temperature) / 2) + 10;
                 }
                 chb_th_ma_link_armstatus.Checked = priimami.termostatai[i].Modes[2].f_LinkToArmStatus;
                 chb_th_ma_vacation_ctrl.Checked = priimami.termostatai[i].Modes[2].f_ControlVacationMode;
